@@ -65,7 +65,7 @@ namespace Microsoft.Web.WebView2.Core {
   }
 
   public class CoreWebView2DownloadOperation {
-    public CoreWebView2DownloadState State { get; internal set; }
+    public CoreWebView2DownloadState State { get; private set; }
     public event EventHandler<object> StateChanged;
 
     internal void Finish(CoreWebView2DownloadState state) {
@@ -139,7 +139,7 @@ namespace Microsoft.Web.WebView2.Core {
     async Task Download(HttpResponseMessage response, string name) {
       string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
       CoreWebView2DownloadStartingEventArgs starting = new CoreWebView2DownloadStartingEventArgs {
-        ResultFilePath = Path.Combine(downloads, Path.GetFileName(name ?? response.RequestMessage.RequestUri.Segments[response.RequestMessage.RequestUri.Segments.Length - 1])),
+        ResultFilePath = Path.Combine(downloads, Path.GetFileName(name ?? response.RequestMessage.RequestUri.AbsolutePath)),
         DownloadOperation = new CoreWebView2DownloadOperation()
       };
       DownloadStarting?.Invoke(this, starting);
