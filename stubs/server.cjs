@@ -14,6 +14,11 @@ const results = ['/download', '/pdf-edit/part', '/pdf-edit/merge', '/pdf-edit/sp
 // The one editor session: {id, name, size, doc, revision, saved, busy, copies}.
 let editor = null;
 
+// A session is dirty while its newest revision has not been acknowledged as saved.
+function dirty(session) {
+  return !!session && session.revision !== session.saved;
+}
+
 function send(res, status, body, headers) {
   res.writeHead(status, Object.assign({ 'Content-Type': 'application/json; charset=utf-8' }, headers));
   res.end(typeof body === 'string' || Buffer.isBuffer(body) ? body : JSON.stringify(body));
@@ -62,7 +67,7 @@ async function handle(req, res) {
     send(res, 200, {});
     return server.close(() => process.exit(0));
   }
-  if (route === 'GET /editor/status') return send(res, 200, { id: editor ? editor.id : null, busy: !!editor && editor.busy > 0, dirty: !!editor && editor.revision !== editor.saved });
+  if (route === 'GET /editor/status') return send(res, 200, { id: editor ? editor.id : null, busy: !!editor && editor.busy > 0, dirty: dirty(editor) });
   if (route === 'POST /editor/open') {
     const body = await readBody(req);
     if (editor) return send(res, 409, { error: '已有一个编辑会话，请先关闭。' });
@@ -72,7 +77,7 @@ async function handle(req, res) {
   }
   if (!editor || editor.id !== id) return send(res, 404, { error: '编辑会话不存在。' });
   const session = editor;
-  if (route === 'GET /editor/state') return send(res, 200, { name: session.name, dirty: session.revision !== session.saved });
+  if (route === 'GET /editor/state') return send(res, 200, { name: session.name, dirty: dirty(session) });
   if (route === 'POST /editor/update') {
     session.busy++;
     try {
@@ -94,7 +99,7 @@ async function handle(req, res) {
   if (route === 'POST /editor/ack') {
     const revision = readJson(await readBody(req)).revision;
     if (typeof revision === 'number') session.saved = revision;
-    return send(res, 200, { dirty: session.revision !== session.saved });
+    return send(res, 200, { dirty: dirty(session) });
   }
   if (route === 'POST /editor/close') {
     await readBody(req);
