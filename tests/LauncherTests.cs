@@ -119,9 +119,13 @@ public class LauncherTests : IClassFixture<ServiceFixture>, IDisposable {
     return Application.OpenForms.Cast<Form>().SingleOrDefault(f => f.GetType().Name == typeName && !f.IsDisposed);
   }
 
+  static Dictionary<string, object> Session() {
+    return json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(home, "data", "session.json")));
+  }
+
   // Calls the running service with the session's token, as the launcher does.
   static Dictionary<string, object> Service(string method, string path, string body = null) {
-    Dictionary<string, object> session = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(home, "data", "session.json")));
+    Dictionary<string, object> session = Session();
     using (HttpClient client = new HttpClient(new HttpClientHandler { UseProxy = false }))
     using (HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1:" + session["port"] + path)) {
       request.Headers.Add("X-Token", (string)session["token"]);
@@ -167,7 +171,7 @@ public class LauncherTests : IClassFixture<ServiceFixture>, IDisposable {
   public void SelfTestWritesTheOrigin() {
     Process process = SelfTest();
     Assert.Equal(0, process.ExitCode);
-    Assert.Equal("http://127.0.0.1:" + json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(home, "data", "session.json")))["port"], File.ReadAllText(Path.Combine(home, "launcher-test.txt")));
+    Assert.Equal("http://127.0.0.1:" + Session()["port"], File.ReadAllText(Path.Combine(home, "launcher-test.txt")));
   }
 
   [Fact]
