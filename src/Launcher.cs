@@ -91,7 +91,10 @@ class Launcher : Form {
     })) {
       // launch.cjs is expected to exit with 0 once the service is up and session.json is written.
       // Taking more than 60 seconds, or a nonzero exit code, aborts startup.
-      if (!p.WaitForExit(60000) || p.ExitCode != 0) throw new Exception("本地服务启动失败，请查看data/server.log。");
+      // A launcher still running after 60 seconds is stopped, so no node process is left behind.
+      bool exited = p.WaitForExit(60000);
+      if (!exited) try { p.Kill(); } catch {}
+      if (!exited || p.ExitCode != 0) throw new Exception("本地服务启动失败，请查看data/server.log。");
     }
     Dictionary<string, object> data = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(home, "data", "session.json")));
     sessionToken = (string)data["token"];
@@ -139,9 +142,10 @@ class Launcher : Form {
       // shell, and anything else is dropped.
       core.NewWindowRequested += (s, e) => { e.Handled = true; if (Local(e.Uri)) core.Navigate(e.Uri); else if (e.Uri.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase)) Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); };
       core.PermissionRequested += (s, e) => e.State = CoreWebView2PermissionState.Deny;
-      // The renderer failure is handled on the UI thread. RecoverMainView ignores repeated
-      // failures while a recovery is running.
-      core.ProcessFailed += (s, e) => BeginInvoke(new Action(async () => await RecoverMainView()));
+      // A failure of the browser or of the page's renderer is handled on the UI thread; the runtime
+      // recovers other child processes itself. RecoverMainView ignores repeated failures while a
+      // recovery is running.
+      core.ProcessFailed += (s, e) => { if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessUnresponsive) BeginInvoke(new Action(async () => await RecoverMainView())); };
       core.DownloadStarting += OnDownload;
       core.WebMessageReceived += OnMessage;
       core.DocumentTitleChanged += (s, e) => Text = core.DocumentTitle + " · 桌面版";
@@ -342,8 +346,8 @@ class Launcher : Form {
 
   async void OnClosing(object sender, FormClosingEventArgs e) {
     SaveBounds();
-    // After the user has agreed in ConfirmEditorShutdown to discard edits, a Windows shutdown
-    // closes without the editor check or the exit prompt.
+    // Once ConfirmEditorShutdown has approved a Windows shutdown, because no edits were unsaved or
+    // the user agreed to discard them, it closes without the editor check or the exit prompt.
     if (e.CloseReason == CloseReason.WindowsShutDown && shutdownApproved) return;
     // Closes go straight through once closing is set, or while the main page has not loaded and no
     // edit is dirty. Without this the Close() calls below would re-enter the prompts.
@@ -628,9 +632,10 @@ class Launcher : Form {
     } finally { editorClosingRequest = false; }
   }
   bool ConfirmEditorShutdown(IWin32Window owner) {
-    // Returns true to let the session end. It prompts only when the editor has unsaved changes and
-    // discarding has not already been approved.
-    if (shutdownApproved || !lastEditorDirty) return true;
+    // Returns true to let the session end, and marks it approved so the FormClosing handlers let it
+    // through. It prompts only when the editor has unsaved changes and discarding has not already
+    // been approved.
+    if (shutdownApproved || !lastEditorDirty) return shutdownApproved = true;
     bool continueShutdown = MessageBox.Show(owner, "PDF仍有未保存修改。是否取消关机/注销并返回保存？\n选择“否”将放弃未保存的修改。", "PDF编辑", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) == DialogResult.Yes;
     // Answering No approves discarding, so later session-end checks and the FormClosing handlers
     // let the shutdown through.
@@ -756,11 +761,13 @@ class Launcher : Form {
             } catch {}
           }));
         };
-        core.ProcessFailed += (s, e) => BeginInvoke(new Action(() => {
+        // Only a failure of the browser or of the page's renderer closes the editor; the runtime
+        // recovers other child processes itself.
+        core.ProcessFailed += (s, e) => { if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessUnresponsive) BeginInvoke(new Action(() => {
           MessageBox.Show(this, "编辑页面意外停止。未保存操作保留在本机会话中，请在主窗口点击“返回 / 恢复编辑窗口”。", "PDF编辑");
           // A crashed editor closes without prompting. Its edits stay in the service session.
           FinishClose();
-        }));
+        })); };
         core.Navigate(owner.origin + "/pdf-editor?id=" + Uri.EscapeDataString(id));
       } catch (Exception exception) {
         MessageBox.Show(this, "编辑窗口无法加载：" + exception.Message + "。可从主窗口恢复。", "PDF编辑");

@@ -39,6 +39,8 @@ namespace Microsoft.Web.WebView2.Core {
 
   public enum CoreWebView2DownloadState { InProgress, Interrupted, Completed }
 
+  public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
+
   public class CoreWebView2NavigationStartingEventArgs : EventArgs {
     public string Uri { get; set; }
     public bool Cancel { get; set; }
@@ -57,7 +59,9 @@ namespace Microsoft.Web.WebView2.Core {
     public CoreWebView2PermissionState State { get; set; }
   }
 
-  public class CoreWebView2ProcessFailedEventArgs : EventArgs {}
+  public class CoreWebView2ProcessFailedEventArgs : EventArgs {
+    public CoreWebView2ProcessFailedKind ProcessFailedKind { get; set; }
+  }
 
   public class CoreWebView2WebMessageReceivedEventArgs : EventArgs {
     public string Source { get; set; }
@@ -179,7 +183,7 @@ namespace Microsoft.Web.WebView2.Core {
         NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = Resolve(line.Substring(5)) });
       } else if (line == "crash") {
         view.Append("渲染进程已停止。");
-        ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs());
+        ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.RenderProcessExited });
       } else {
         view.Append("页面行只接受 {消息}、go 地址、open 地址 或 crash。");
       }

@@ -143,6 +143,15 @@ public class LauncherTests : IClassFixture<ServiceFixture>, IDisposable {
     Until(() => !ServiceAnswers());
   }
 
+  // Asks whether the Windows session may end, then closes the launcher as WinForms on Windows does
+  // when it may, and tells whether the session end was refused.
+  static bool EndSession(Form launcher) {
+    if (!(bool)Call(launcher, "ConfirmEditorShutdown", launcher)) return true;
+    FormClosingEventArgs closing = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+    typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(launcher, new object[] { closing });
+    return closing.Cancel;
+  }
+
   static Process SelfTest() {
     Process process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(home, "Launcher.exe") + "\" /selftest") { UseShellExecute = false });
     process.WaitForExit(60000);
@@ -358,6 +367,18 @@ public class LauncherTests : IClassFixture<ServiceFixture>, IDisposable {
     Assert.True(editor.IsDisposed);
     Assert.Equal(origin, Get(launcher, "origin"));
     Assert.Equal(id, Service("GET", "/editor/status")["id"]);
+  }
+
+  [Fact]
+  public void SessionEndAsksOnlyWhenEditsAreUnsaved() {
+    Form launcher = Start();
+    Assert.False(EndSession(launcher));
+    Enter((Control)Get(OpenEditor(launcher, "doc.pdf"), "Web"), "{\"action\":\"editorDirty\",\"dirty\":true}");
+    Until(() => (bool)Get(launcher, "lastEditorDirty"));
+    Answer("PDF编辑", DialogResult.Yes);
+    Assert.True(EndSession(launcher));
+    Answer("PDF编辑", DialogResult.No);
+    Assert.False(EndSession(launcher));
   }
 
   [Fact]
