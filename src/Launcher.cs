@@ -113,6 +113,12 @@ class Launcher : Form {
     return Uri.TryCreate(url, UriKind.Absolute, out u) && u.GetLeftPart(UriPartial.Authority) == origin;
   }
 
+  static bool PageFailed(CoreWebView2ProcessFailedEventArgs e) {
+    // Only the browser or the page's renderer failing needs the app to act. The runtime recovers
+    // other child processes, such as the GPU process, itself.
+    return e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessUnresponsive;
+  }
+
   async Task Initialize() {
     try {
       // This throws WebView2RuntimeNotFoundException early, before the service starts, when no
@@ -142,10 +148,9 @@ class Launcher : Form {
       // shell, and anything else is dropped.
       core.NewWindowRequested += (s, e) => { e.Handled = true; if (Local(e.Uri)) core.Navigate(e.Uri); else if (e.Uri.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase)) Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); };
       core.PermissionRequested += (s, e) => e.State = CoreWebView2PermissionState.Deny;
-      // A failure of the browser or of the page's renderer is handled on the UI thread; the runtime
-      // recovers other child processes itself. RecoverMainView ignores repeated failures while a
-      // recovery is running.
-      core.ProcessFailed += (s, e) => { if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessUnresponsive) BeginInvoke(new Action(async () => await RecoverMainView())); };
+      // A failure of the browser or of the page's renderer is handled on the UI thread.
+      // RecoverMainView ignores repeated failures while a recovery is running.
+      core.ProcessFailed += (s, e) => { if (PageFailed(e)) BeginInvoke(new Action(async () => await RecoverMainView())); };
       core.DownloadStarting += OnDownload;
       core.WebMessageReceived += OnMessage;
       core.DocumentTitleChanged += (s, e) => Text = core.DocumentTitle + " · 桌面版";
@@ -761,9 +766,8 @@ class Launcher : Form {
             } catch {}
           }));
         };
-        // Only a failure of the browser or of the page's renderer closes the editor; the runtime
-        // recovers other child processes itself.
-        core.ProcessFailed += (s, e) => { if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessUnresponsive) BeginInvoke(new Action(() => {
+        // Only a failure of the browser or of the page's renderer closes the editor.
+        core.ProcessFailed += (s, e) => { if (PageFailed(e)) BeginInvoke(new Action(() => {
           MessageBox.Show(this, "编辑页面意外停止。未保存操作保留在本机会话中，请在主窗口点击“返回 / 恢复编辑窗口”。", "PDF编辑");
           // A crashed editor closes without prompting. Its edits stay in the service session.
           FinishClose();
