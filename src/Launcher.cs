@@ -211,7 +211,7 @@ class Launcher : Form {
     string source = e.Source, body = e.WebMessageAsJson;
     // Handling is moved to the UI thread because it shows dialogs and may await HTTP calls.
     BeginInvoke(new Action(async () => {
-      await HandleSaveMessage(source, body);
+      await HandleMessage(source, body);
     }));
   }
 
@@ -260,7 +260,7 @@ class Launcher : Form {
     } catch { statusText.Text = "保存成功，请手动打开：" + directory; }
   }
 
-  async Task HandleSaveMessage(string source, string body) {
+  async Task HandleMessage(string source, string body) {
     // Messages from any page outside the local service origin are ignored without a reply.
     if (!Local(source)) return;
     // id starts empty so the error reply still has a value when parsing fails before id is read.
