@@ -306,8 +306,8 @@ class Launcher : Form {
       // Between 1 and 500 files are accepted. An empty list or a larger one is rejected before
       // anything is written.
       if (files.Count < 1 || files.Count > 500) throw new Exception("文件数量超限");
-      string directory2 = SaveDirectory();
-      Directory.CreateDirectory(directory2);
+      string targetDirectory = SaveDirectory();
+      Directory.CreateDirectory(targetDirectory);
       int saved = 0;
       foreach (Dictionary<string, object> entry in files) {
         // Each file URL is resolved against origin. It must stay on the local origin and hit one
@@ -315,27 +315,27 @@ class Launcher : Form {
         Uri url = new Uri(new Uri(origin), (string)entry["url"]);
         if (!Local(url.ToString()) || (url.AbsolutePath != "/download" && url.AbsolutePath != "/pdf-edit/part" && url.AbsolutePath != "/pdf-edit/merge" && url.AbsolutePath != "/pdf-edit/split" && url.AbsolutePath != "/pdf-edit/save" && url.AbsolutePath != "/pdf-edit/security-download" && url.AbsolutePath != "/password-history/export")) throw new Exception("不允许的文件地址");
         string name = SafeName((string)entry["name"]);
-        string destination = Path.Combine(directory2, name);
+        string destination = Path.Combine(targetDirectory, name);
         string baseName = Path.GetFileNameWithoutExtension(name), extension = Path.GetExtension(name);
         int duplicate = 1;
-        while (File.Exists(destination)) destination = Path.Combine(directory2, baseName + " (" + duplicate++ + ")" + extension);
+        while (File.Exists(destination)) destination = Path.Combine(targetDirectory, baseName + " (" + duplicate++ + ")" + extension);
         // The file downloads into a unique hidden temp name first, so a failed transfer never
         // leaves a partial file under the final name.
-        string temp = Path.Combine(directory2, ".dedepdf-saving-" + Guid.NewGuid().ToString("N") + ".tmp");
+        string temp = Path.Combine(targetDirectory, ".dedepdf-saving-" + Guid.NewGuid().ToString("N") + ".tmp");
         try {
           using (HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead)) {
             response.EnsureSuccessStatusCode();
             using (Stream input = await response.Content.ReadAsStreamAsync())
             using (FileStream output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true)) await input.CopyToAsync(output);
           }
-          while (File.Exists(destination)) destination = Path.Combine(directory2, baseName + " (" + duplicate++ + ")" + extension);
+          while (File.Exists(destination)) destination = Path.Combine(targetDirectory, baseName + " (" + duplicate++ + ")" + extension);
           File.Move(temp, destination);
         } finally { if (File.Exists(temp)) File.Delete(temp); }
         saved++;
       }
-      statusText.Text = "保存成功：" + saved + "个文件 · " + directory2;
-      Reply(id, true, false, directory2, saved);
-      OpenSavedDirectory(directory2);
+      statusText.Text = "保存成功：" + saved + "个文件 · " + targetDirectory;
+      Reply(id, true, false, targetDirectory, saved);
+      OpenSavedDirectory(targetDirectory);
     } catch (Exception ex) {
       statusText.Text = "保存失败：" + ex.Message;
       try { File.AppendAllText(Path.Combine(home, "data", "desktop-save.log"), DateTime.Now.ToString("s") + " " + ex.GetType().Name + " " + ex.Message + Environment.NewLine); } catch {}
