@@ -641,11 +641,11 @@ class Launcher : Form {
     // through. It prompts only when the editor has unsaved changes and discarding has not already
     // been approved.
     if (shutdownApproved || !lastEditorDirty) return shutdownApproved = true;
-    bool continueShutdown = MessageBox.Show(owner, "PDF仍有未保存修改。是否取消关机/注销并返回保存？\n选择“否”将放弃未保存的修改。", "PDF编辑", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) == DialogResult.Yes;
+    bool cancelShutdown = MessageBox.Show(owner, "PDF仍有未保存修改。是否取消关机/注销并返回保存？\n选择“否”将放弃未保存的修改。", "PDF编辑", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) == DialogResult.Yes;
     // Answering No approves discarding, so later session-end checks and the FormClosing handlers
     // let the shutdown through.
-    if (!continueShutdown) shutdownApproved = true;
-    return !continueShutdown;
+    if (!cancelShutdown) shutdownApproved = true;
+    return !cancelShutdown;
   }
   [System.STAThread]
   static void Main(string[] args) {
