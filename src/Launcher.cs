@@ -23,7 +23,7 @@ class Launcher : Form {
   string sessionToken;
   bool ready, closing;
   bool recoveringMain;
-  CoreWebView2Environment editorEnvironment;
+  CoreWebView2Environment browserEnvironment;
   EditorWindow editorWindow;
   string editorSession;
   string editorOriginalPath;
@@ -129,7 +129,7 @@ class Launcher : Form {
       CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(home, "data", "webview2-profile"));
       // The batch and editor windows reuse this environment and profile folder, so they share one
       // browser process group with the main view.
-      editorEnvironment = env;
+      browserEnvironment = env;
       WebView2 mainView = new WebView2();
       mainView.Dock = DockStyle.Fill;
       view = mainView;
@@ -690,7 +690,7 @@ class Launcher : Form {
     }
     async Task Init() {
       try {
-        await web.EnsureCoreWebView2Async(owner.editorEnvironment);
+        await web.EnsureCoreWebView2Async(owner.browserEnvironment);
         CoreWebView2 core = web.CoreWebView2;
         core.Settings.AreDevToolsEnabled = false;
         core.Settings.AreDefaultContextMenusEnabled = false;
@@ -744,7 +744,7 @@ class Launcher : Form {
     }
     async Task Init() {
       try {
-        await Web.EnsureCoreWebView2Async(owner.editorEnvironment);
+        await Web.EnsureCoreWebView2Async(owner.browserEnvironment);
         CoreWebView2 core = Web.CoreWebView2;
         core.Settings.AreDevToolsEnabled = false;
         core.Settings.AreDefaultContextMenusEnabled = false;
