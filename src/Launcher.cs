@@ -64,8 +64,7 @@ class Launcher : Form {
       // Saved bounds replace the default. A missing or malformed file keeps the centred default
       // and the primary screen.
       bounds = new Rectangle(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]), int.Parse(parts[3]));
-      Screen screen = Screen.FromRectangle(bounds);
-      work = screen.WorkingArea;
+      work = Screen.FromRectangle(bounds).WorkingArea;
     } catch {}
     // Size is clamped to at least the 680x500 minimum and at most the working area. The window is
     // then moved fully inside it.
@@ -130,9 +129,8 @@ class Launcher : Form {
       // The batch and editor windows reuse this environment and profile folder, so they share one
       // browser process group with the main view.
       browserEnvironment = env;
-      WebView2 mainView = new WebView2();
-      mainView.Dock = DockStyle.Fill;
-      view = mainView;
+      view = new WebView2();
+      view.Dock = DockStyle.Fill;
       Controls.Add(view);
       view.BringToFront();
       status.BringToFront();
@@ -609,7 +607,7 @@ class Launcher : Form {
       }
       // The service is the authority on whether a session exists and is busy or dirty. The local
       // flags can be stale after a recovery.
-      Dictionary<string, object> status = await EditorJson("status", null);
+      Dictionary<string, object> status = await EditorJson("status");
       if (status["id"] == null) {
         if (window != null) window.FinishClose();
         return true;
