@@ -68,8 +68,8 @@ class Launcher : Form {
     } catch {}
     // Size is clamped to at least the 680x500 minimum and at most the working area. The window is
     // then moved fully inside it.
-    bounds.Width = Math.Min(work.Width, Math.Max(680, bounds.Width));
-    bounds.Height = Math.Min(work.Height, Math.Max(500, bounds.Height));
+    bounds.Width = Math.Min(work.Width, Math.Max(MinimumSize.Width, bounds.Width));
+    bounds.Height = Math.Min(work.Height, Math.Max(MinimumSize.Height, bounds.Height));
     bounds.X = Math.Max(work.Left, Math.Min(bounds.X, work.Right - bounds.Width));
     bounds.Y = Math.Max(work.Top, Math.Min(bounds.Y, work.Bottom - bounds.Height));
     return bounds;
